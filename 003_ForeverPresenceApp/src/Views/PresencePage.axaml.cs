@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace ForeverPresence.App.Views;
+
+public partial class PresencePage : UserControl
+{
+    public PresencePage()
+    {
+        // Builds the XAML tree, whose compiled bindings expect a MainWindowModel DataContext.
+        InitializeComponent();
+    }
+}
