@@ -113,15 +113,15 @@ public sealed class DemoGame : IGameWindowLocator, IStripCapture, Discord.IPrese
         // captures 240–242 pass 2.
         var messages = new List<StripMessage>
         {
-            new(0, MessageKind.Update, 1, Status, 0),
-            new(1, MessageKind.Update, 1, Character, 0),
+            new(0, MessageKind.State, 1, Status, 0),
+            new(1, MessageKind.State, 1, Character, 0),
         };
 
         // Now and then an event, so the event gating gets a turn too.
         if (seq >= EventEvery && seq % EventEvery < 3)
             messages.Add(new StripMessage(1, MessageKind.Event, (byte)(seq / EventEvery), LevelUp, (byte)(seq % EventEvery)));
 
-        StripRenderer.Render(image, StripEncoder.Encode(Session, (byte)seq, messages));
+        StripRenderer.Render(image, StripEncoder.Encode(Session, (byte)seq, messages), pitch: 4);
         return image;
     }
 
@@ -142,7 +142,7 @@ public sealed class DemoGame : IGameWindowLocator, IStripCapture, Discord.IPrese
     /// <summary>
     /// Accepted even while disconnected.
     /// </summary>
-    public Task SetActivityAsync(Discord.Activity activity, CancellationToken cancellationToken = default)
+    public Task SetActivityAsync(Discord.Activity? activity, CancellationToken cancellationToken = default)
         => Task.CompletedTask;
 
     public Task DisconnectAsync()

@@ -15,7 +15,8 @@ public interface IPresencePublisher
     /// </summary>
     Task ConnectAsync(string clientId, CancellationToken cancellationToken = default);
 
-    Task SetActivityAsync(Activity activity, CancellationToken cancellationToken = default);
+    /// <summary>Shows <paramref name="activity"/>; null clears the presence.</summary>
+    Task SetActivityAsync(Activity? activity, CancellationToken cancellationToken = default);
 
     Task DisconnectAsync();
 }

@@ -13,8 +13,8 @@ public sealed record PresenceEvent(StripEvent Event, int Level, string Zone)
     public static PresenceEvent Parse(ReadOnlyMemory<byte> payload)
     {
         // Fields missing from the block keep these defaults. A block without an Event tag parses
-        // as StripEvent.None.
-        var result = new PresenceEvent(StripEvent.None, 0, string.Empty);
+        // as StripEvent.Heartbeat.
+        var result = new PresenceEvent(StripEvent.Heartbeat, 0, string.Empty);
         foreach (var field in TlvReader.Read(payload))
         {
             // Unknown tags are skipped, and a repeated tag overwrites the earlier value, so the

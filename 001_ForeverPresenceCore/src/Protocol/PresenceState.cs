@@ -48,7 +48,7 @@ public sealed record PresenceState
 
     public PlayerFlags Flags { get; init; }
 
-    /// <summary>What just changed — <see cref="StripEvent.None"/> on a plain snapshot.</summary>
+    /// <summary>What just changed — <see cref="StripEvent.Heartbeat"/> on a plain snapshot.</summary>
     public StripEvent Event  { get; init; }
 
     /// <summary>Character XP through the current level, or null when the plugin didn't send it.</summary>
