@@ -8,6 +8,7 @@ using Xunit;
 
 namespace ForeverPresence.Tests;
 
+[Collection("PixelBridge pipe")]
 public class HostTests
 {
     internal static async Task Until(Func<bool> done, int seconds = 10)
