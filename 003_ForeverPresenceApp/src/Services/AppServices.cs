@@ -3,6 +3,7 @@ using ForeverPresence.Core.Capture;
 using ForeverPresence.Core.Discord;
 using ForeverPresence.Core.Services;
 using Serilog;
+using Microsoft.Extensions.Logging;
 using Serilog.Extensions.Logging;
 using VelroRo.PixelBridge.Host;
 

@@ -107,8 +107,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         ThemeModes.Apply(value);
         // Work on a copy and swap it in whole rather than editing the live settings object.
         var settings = _services.Settings.Clone();
-        // "System" is stored as null rather than by name.
-        settings.Theme = value == "System" ? null : value;
+        // "System" is stored by name too: a null would be left out of the file and load as the default.
+        settings.Theme = value;
         _services.ReplaceSettings(settings);
     }
 

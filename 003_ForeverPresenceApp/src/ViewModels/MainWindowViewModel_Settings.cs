@@ -113,7 +113,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 		// Work on a clone so the live settings change only at ReplaceSettings, and fields this
 		// page doesn't edit carry over unchanged.
 		var s = _services.Settings.Clone();
-		s.DiscordApplicationId = appId.Length > 0 ? appId : AppSettings.EmbeddedApplicationId;
+		s.DiscordApplicationId = appId.Length > 0 ? appId : AppSettings.DefaultDiscordApplicationId;
 		s.PresenceEnabled = PresenceEnabled;
 		s.ShowCharacterName = ShowCharacterName;
 		// A blank template gets the same default that ResetTemplates sets.

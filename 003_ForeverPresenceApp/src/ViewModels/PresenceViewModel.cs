@@ -76,12 +76,12 @@ public sealed partial class PresenceViewModel : ObservableObject
         var age = s.Bridge.LastFrameAt is { } at ? Age(DateTimeOffset.Now - at) : null;
         switch (s.Bridge.LastStatus)
         {
-            case DecodeStatus.Decoded:
+            case DecodeStatus.Ok:
                 StripTone = DotTone.Live;
                 StripTitle = "Strip decoded";
                 StripDetail = s.Bridge.LastDetail;
                 break;
-            case DecodeStatus.Absent:
+            case DecodeStatus.NoStrip:
                 // An absent strip with a remembered state still counts as live, because the last
                 // state stays in use.
                 StripTone = s.State == null ? DotTone.Off : DotTone.Live;
@@ -108,10 +108,10 @@ public sealed partial class PresenceViewModel : ObservableObject
     {
         (DiscordTone, DiscordTitle) = s.Discord switch
         {
-            DiscordStatus.Disabled => (DotTone.Off, "Presence off"),
-            DiscordStatus.Connecting => (DotTone.Off, "Waiting"),
-            DiscordStatus.NoClientId => (DotTone.Warn, "No Application ID"),
-            DiscordStatus.Unreachable => (DotTone.Warn, "Discord not reachable"),
+            DiscordStatus.Off => (DotTone.Off, "Presence off"),
+            DiscordStatus.Idle => (DotTone.Off, "Waiting"),
+            DiscordStatus.NoApplicationId => (DotTone.Warn, "No Application ID"),
+            DiscordStatus.NotRunning => (DotTone.Warn, "Discord not reachable"),
             DiscordStatus.Connected => (DotTone.Ok, "Connected"),
             _ => (DotTone.Bad, "Discord error"),
         };
