@@ -118,7 +118,11 @@ public class HostTests
         game.Window = null;
         host.Tick();
         Assert.Equal((false, null, 2), (host.Snapshot.GameFound, host.Snapshot.Session, game.Finds));
+        game.Window = new GameWindow(1, 2, "Wow", "World", "GxWindowClass", 0, 0, 800, 1000, false);
         host.Tick();
         Assert.Equal(2, game.Finds);
+        now += BridgeHost.FindInterval;
+        host.Tick();
+        Assert.Equal((3, true), (game.Finds, host.Snapshot.GameFound));
     }
 }

@@ -116,6 +116,8 @@ public sealed class AppServices
 			// Waits at most two seconds. A faulted or cancelled loop surfaces here as an
 			// AggregateException, which is logged rather than rethrown.
 			_loop.Wait(TimeSpan.FromSeconds(2));
+			// With the loop stopped no tick can publish again, so the presence is cleared for good.
+			Task.Run(Presence.StopAsync).Wait(TimeSpan.FromSeconds(2));
 		}
 		catch (AggregateException e)
 		{
