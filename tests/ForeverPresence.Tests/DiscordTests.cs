@@ -175,7 +175,8 @@ public class DiscordTests
         var request = client.SetActivityAsync(new Activity { Details = "Ann" });
         Assert.Equal("SET_ACTIVITY", (string?)(await IpcServer.ReadFrameAsync(pipe, default))!.Value.Body["cmd"]);
         pipe.Disconnect();
-        await Assert.ThrowsAsync<DiscordIpcException>(() => request.WaitAsync(TimeSpan.FromSeconds(3)));
+        var closed = await Assert.ThrowsAsync<DiscordIpcException>(() => request.WaitAsync(TimeSpan.FromSeconds(3)));
+        Assert.Equal("Discord closed the pipe.", closed.Message);
     }
 
     [Fact]

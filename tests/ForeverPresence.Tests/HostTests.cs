@@ -118,6 +118,7 @@ public class HostTests
         game.Window = null;
         host.Tick();
         Assert.Equal((false, null, 2), (host.Snapshot.GameFound, host.Snapshot.Session, game.Finds));
+        Assert.Equal((null, null), (host.Snapshot.LastStatus, host.Snapshot.LastDetail));
         game.Window = new GameWindow(1, 2, "Wow", "World", "GxWindowClass", 0, 0, 800, 1000, false);
         host.Tick();
         Assert.Equal(2, game.Finds);

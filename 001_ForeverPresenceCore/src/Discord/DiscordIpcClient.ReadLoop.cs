@@ -53,6 +53,10 @@ public sealed partial class DiscordIpcClient
         {
             reason = "Disconnected.";
         }
+        catch (EndOfStreamException)
+        {
+            // The pipe ended: Discord closed it, as the reason says.
+        }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or JsonException or InvalidOperationException)
         {
             reason = ex.Message;

@@ -71,7 +71,11 @@ public sealed class BridgeHost
 
         if (window is null)
         {
-            Snapshot = s with { GameFound = false, Window = null, Session = null, Counter = null, Capture = null, Geometry = null };
+            Snapshot = s with
+            {
+                GameFound = false, Window = null, Session = null, Counter = null, Capture = null, Geometry = null,
+                LastStatus = null, LastDetail = null,
+            };
             return [];
         }
 
