@@ -92,11 +92,20 @@ public sealed partial class DiscordIpcClient : IPresencePublisher, IAsyncDisposa
             _readCts = new CancellationTokenSource();
             _readLoop = Task.Run(() => ReadLoop(pipe, _readCts.Token));
 
-            await WriteAsync(OpHandshake, new JsonObject { ["v"] = 1, ["client_id"] = clientId }, cancellationToken);
+            // Waits at most 5 seconds for the handshake reply; a timeout or cancellation closes the
+            // pipe and propagates to the caller, so IsConnected stays false.
+            JsonNode handshake;
+            try
+            {
+                await WriteAsync(OpHandshake, new JsonObject { ["v"] = 1, ["client_id"] = clientId }, cancellationToken);
+                handshake = await _ready.Task.WaitAsync(TimeSpan.FromSeconds(5), cancellationToken);
+            }
+            catch
+            {
+                await DisconnectAsync();
+                throw;
+            }
 
-            // Waits at most 5 seconds for the handshake reply; a timeout or cancellation
-            // propagates to the caller.
-            var handshake = await _ready.Task.WaitAsync(TimeSpan.FromSeconds(5), cancellationToken);
             // Prefers the display name and falls back to the account username; null if neither is
             // present.
             UserName = handshake["data"]?["user"]?["global_name"]?.GetValue<string>()

@@ -38,11 +38,11 @@ public sealed partial class SettingsViewModel : ObservableObject
 	public string Changelog { get; }
 
 	/// <summary>
-	/// An empty field shows no error because Save falls back to the embedded id; only a non-empty
-	/// value has to pass validation.
+	/// An empty or blank field shows no error because Save trims it and falls back to the embedded
+	/// id; only a non-blank value has to pass validation.
 	/// </summary>
 	public string? ApplicationIdError =>
-		ApplicationId.Length == 0 || AppSettings.IsValidApplicationId(ApplicationId.Trim())
+		ApplicationId.Trim().Length == 0 || AppSettings.IsValidApplicationId(ApplicationId.Trim())
 			? null
 			: "An Application ID is the 17–20 digit number from the Developer Portal (General Information).";
 
