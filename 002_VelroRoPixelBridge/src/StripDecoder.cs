@@ -78,7 +78,7 @@ public static class StripDecoder
         var tolerance = 0.6 + 0.2 * pitch;
         for (var i = 1; i <= edges.Count; i++)
         {
-            if (System.Math.Abs(edges[i - 1] - x0 - i * pitch) > tolerance)
+            if (Math.Abs(edges[i - 1] - x0 - i * pitch) > tolerance)
             {
                 return DecodeResult.Fail(DecodeStatus.BadClock,
                     $"Clock edge {i} is off by {edges[i - 1] - x0 - i * pitch:0.00} px.");
@@ -87,7 +87,7 @@ public static class StripDecoder
 
         // Cells are square, so the corner's measured height must match the fitted width to within
         // 1.5 px.
-        if (System.Math.Abs(blobHeight - pitch) > 1.5)
+        if (Math.Abs(blobHeight - pitch) > 1.5)
         {
             return DecodeResult.Fail(DecodeStatus.BadClock,
                 $"First cell is {blobHeight} px high but {pitch:0.00} px wide.");
@@ -134,7 +134,7 @@ public static class StripDecoder
         // The header fixes the length, and with it how many cells the capture has to cover.
         var reader = new BitReader();
         // Data symbols start right after the four calibration cells.
-        var index = 4;
+        var index = StripFormat.CalibrationCells;
         // Seven symbols hold 42 bits, enough for the five header bytes, with two bits left pending
         // in the reader.
         for (var i = 0; i < HeaderSymbols; i++, index++)
@@ -163,7 +163,7 @@ public static class StripDecoder
         // For example, a 10-byte message area gives 5 + 10 + 2 = 17 frame bytes, 23 symbols and 27
         // cells, which is two rows counting the clock row.
         var frameBytes = StripFormat.FrameHeaderBytes + messageLength + StripFormat.CrcBytes;
-        var totalCells = 4 + StripFormat.SymbolCount(frameBytes);
+        var totalCells = StripFormat.CalibrationCells + StripFormat.SymbolCount(frameBytes);
         geometry = geometry with { Rows = 1 + (totalCells + StripFormat.Columns - 1) / StripFormat.Columns };
         // Reading continues from the cell after the header, and the reader keeps the header bits
         // already pushed.
@@ -187,16 +187,16 @@ public static class StripDecoder
             return DecodeResult.Fail(DecodeStatus.BadCrc, "Padding bits are not zero.", geometry);
         }
 
-        var frame = bytes.ToArray().Take(frameBytes).ToArray();
+        var frame = bytes.Take(frameBytes).ToArray();
         // The checksum is big-endian in the last two frame bytes and covers everything before it.
         var crc = (ushort)(frame[^2] << 8 | frame[^1]);
-        if (StripFormat.Crc16(frame.AsSpan(0, frameBytes - 2)) != crc)
+        if (StripFormat.Crc16(frame.AsSpan(0, frameBytes - StripFormat.CrcBytes)) != crc)
         {
             return DecodeResult.Fail(DecodeStatus.BadCrc, "Checksum mismatch.", geometry);
         }
 
         // The message area starts right after the five header bytes.
-        if (!TryParseMessages(frame.AsSpan(5, messageLength), out var messages, out var error))
+        if (!TryParseMessages(frame.AsSpan(StripFormat.FrameHeaderBytes, messageLength), out var messages, out var error))
         {
             return DecodeResult.Fail(DecodeStatus.BadMessages, error, geometry);
         }
@@ -207,7 +207,7 @@ public static class StripDecoder
     }
 
     /// <summary>Parses the message area of a frame.</summary>
-    public static bool TryParseMessages(System.ReadOnlySpan<byte> area, out List<StripMessage> messages, out string error)
+    public static bool TryParseMessages(ReadOnlySpan<byte> area, out List<StripMessage> messages, out string error)
     {
         messages = new List<StripMessage>();
         error = string.Empty;
@@ -253,9 +253,9 @@ public static class StripDecoder
     /// <summary>Scans a small window for the white corner cell.</summary>
     private static bool FindOrigin(BgraImage image, out int x0, out int y0)
     {
-        for (y0 = 0; y0 < System.Math.Min(SearchWindow, image.Height); y0++)
+        for (y0 = 0; y0 < Math.Min(SearchWindow, image.Height); y0++)
         {
-            for (x0 = 0; x0 < System.Math.Min(SearchWindow, image.Width); x0++)
+            for (x0 = 0; x0 < Math.Min(SearchWindow, image.Width); x0++)
             {
                 if (IsBright(image, x0, y0))
                 {
@@ -274,7 +274,7 @@ public static class StripDecoder
         var edges = new List<int>(StripFormat.Columns - 1);
         // The scan ends 64 * (firstCell + 2) + 2 px past the corner, which leaves room for a pitch
         // up to two pixels wider than the measured first cell.
-        var end = System.Math.Min(image.Width, x0 + StripFormat.Columns * (firstCell + 2) + 2);
+        var end = Math.Min(image.Width, x0 + StripFormat.Columns * (firstCell + 2) + 2);
         // The scan starts inside the white corner cell, so the first edge recorded is the switch
         // to dark.
         var bright = true;
@@ -322,13 +322,13 @@ public static class StripDecoder
             var cy = y0 + (row + 0.5) * pitch;
             // The patch is a square half a cell wide. At pitch 8 it is 4x4 px, covering x0+2..x0+5
             // for column 0. Below pitch 4 it shrinks to the single pixel holding the centre.
-            var patch = System.Math.Max(1, (int)(pitch / 2));
-            var px = System.Math.Floor(cx - patch / 2.0 + 0.5);
-            var py = System.Math.Floor(cy - patch / 2.0 + 0.5);
+            var patch = Math.Max(1, (int)(pitch / 2));
+            var px = Math.Floor(cx - patch / 2.0 + 0.5);
+            var py = Math.Floor(cy - patch / 2.0 + 0.5);
             if (patch == 1)
             {
-                px = System.Math.Floor(cx);
-                py = System.Math.Floor(cy);
+                px = Math.Floor(cx);
+                py = Math.Floor(cy);
             }
 
             var xi = (int)px;
@@ -377,7 +377,7 @@ public static class StripDecoder
             var bestDistance = int.MaxValue;
             for (var level = 0; level < 4; level++)
             {
-                var distance = System.Math.Abs(Levels[channel, level] - value);
+                var distance = Math.Abs(Levels[channel, level] - value);
                 // The comparison is strict, so on a tie the lower level wins.
                 if (distance < bestDistance)
                 {

@@ -6,4 +6,4 @@ public sealed record StripMessage(byte Channel, MessageKind Kind, byte Seq, byte
 
 /// <summary>What a successful decode produced.</summary>
 /// <param name="Counter">The frame counter from the header.</param>
-public sealed record StripFrame(byte Session, byte Counter, System.Collections.Generic.IReadOnlyList<StripMessage> Messages);
+public sealed record StripFrame(byte Session, byte Counter, IReadOnlyList<StripMessage> Messages);

@@ -20,9 +20,9 @@ public static class StripRenderer
         var widthPx = StripFormat.Columns * pitch;
         var heightPx = rows * pitch;
 
-        for (var y = originY; y < System.Math.Min(image.Height, originY + (int)System.Math.Ceiling(heightPx)); y++)
+        for (var y = originY; y < Math.Min(image.Height, originY + (int)Math.Ceiling(heightPx)); y++)
         {
-            for (var x = originX; x < System.Math.Min(image.Width, originX + (int)System.Math.Ceiling(widthPx)); x++)
+            for (var x = originX; x < Math.Min(image.Width, originX + (int)Math.Ceiling(widthPx)); x++)
             {
                 var sx = x - originX;
                 var sy = y - originY;
@@ -71,14 +71,14 @@ public static class StripRenderer
                 // bottom edge, and that part keeps the existing colour. As a weighted mean, each
                 // sum stays within 0..255.
                 var blank = 1 - coverage;
-                image.Set(x, y, (byte)System.Math.Round(ar + br * blank), (byte)System.Math.Round(ag + bg * blank), (byte)System.Math.Round(ab + bb * blank));
+                image.Set(x, y, (byte)Math.Round(ar + br * blank), (byte)Math.Round(ag + bg * blank), (byte)Math.Round(ab + bb * blank));
             }
         }
     }
 
     /// <summary>Length of the overlap of two intervals.</summary>
     private static double Overlap(double a0, double a1, double b0, double b1) =>
-        System.Math.Max(0, System.Math.Min(a1, b1) - System.Math.Max(a0, b0));
+        Math.Max(0, Math.Min(a1, b1) - Math.Max(a0, b0));
 
     /// <summary>
     /// Colour of a grid position: row 0 is the clock of alternating white and black cells,

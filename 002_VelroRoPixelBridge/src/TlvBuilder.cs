@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 
 namespace VelroRo.PixelBridge;
 
@@ -16,20 +17,20 @@ public sealed class TlvBuilder
     /// <summary>UTF-8 text cut at <paramref name="maxLength"/> bytes, never mid-character.</summary>
     public TlvBuilder String(byte tag, string text, int maxLength = StripFormat.MaxString)
     {
-        var utf8 = System.Text.Encoding.UTF8.GetBytes(text ?? string.Empty);
+        var utf8 = Encoding.UTF8.GetBytes(text ?? string.Empty);
         // The limit is capped at 255, so Raw never throws for a string.
-        return Raw(tag, Truncate(utf8, System.Math.Min(maxLength, StripFormat.MaxPayload)));
+        return Raw(tag, Truncate(utf8, Math.Min(maxLength, StripFormat.MaxPayload)));
     }
 
     /// <summary>Unsigned integer in 1, 2 or 4 big-endian bytes, saturating at the range.</summary>
-    public TlvBuilder U8(byte tag, long value) => Number(tag, System.Math.Clamp(value, 0, 0xFF), 1);
-    public TlvBuilder U16(byte tag, long value) => Number(tag, System.Math.Clamp(value, 0, 0xFFFF), 2);
-    public TlvBuilder U32(byte tag, long value) => Number(tag, System.Math.Clamp(value, 0, 0xFFFFFFFFL), 4);
+    public TlvBuilder U8(byte tag, long value) => Number(tag, Math.Clamp(value, 0, 0xFF), 1);
+    public TlvBuilder U16(byte tag, long value) => Number(tag, Math.Clamp(value, 0, 0xFFFF), 2);
+    public TlvBuilder U32(byte tag, long value) => Number(tag, Math.Clamp(value, 0, 0xFFFFFFFFL), 4);
     /// <summary>
     /// The value is clamped to the int range and stored as its two's-complement bits, so -1 becomes
     /// FF FF FF FF.
     /// </summary>
-    public TlvBuilder I32(byte tag, long value) => Number(tag, unchecked((uint)System.Math.Clamp(value, int.MinValue, int.MaxValue)), 4);
+    public TlvBuilder I32(byte tag, long value) => Number(tag, unchecked((uint)Math.Clamp(value, int.MinValue, int.MaxValue)), 4);
 
     /// <summary>A raw value; at most 255 bytes as the length is one byte.</summary>
     public TlvBuilder Raw(byte tag, ReadOnlySpan<byte> value)

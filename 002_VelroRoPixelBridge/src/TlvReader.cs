@@ -44,9 +44,9 @@ public readonly record struct TlvField(byte Tag, ReadOnlyMemory<byte> Value)
 /// <summary>Sequential reader for a payload that is a list of fields (tag, length, value).</summary>
 public static class TlvReader
 {
-    public static System.Collections.Generic.IReadOnlyList<TlvField> Read(ReadOnlyMemory<byte> payload)
+    public static IReadOnlyList<TlvField> Read(ReadOnlyMemory<byte> payload)
     {
-        var fields = new System.Collections.Generic.List<TlvField>();
+        var fields = new List<TlvField>();
         var span = payload.Span;
         var i = 0;
         while (i < span.Length)
