@@ -40,10 +40,10 @@ public sealed class AppSettings
     /// The Details line, built from tokens such as <c>{name}</c>, <c>{level}</c>, <c>{race}</c>
     /// and <c>{class}</c>.
     /// </summary>
-    public string DetailsTemplate { get; set; } = "{name} · {level} {race} {class}";
+    public string DetailsTemplate { get; set; } = Discord.ActivityFormatter.DefaultDetails;
 
     /// <summary>The State line, built from the same tokens as <see cref="DetailsTemplate"/>.</summary>
-    public string StateTemplate { get; set; } = "{location}";
+    public string StateTemplate { get; set; } = Discord.ActivityFormatter.DefaultState;
 
     /// <summary>The host's capture interval, in milliseconds.</summary>
     public int CaptureIntervalMs { get; set; } = 250;

@@ -30,17 +30,17 @@ public sealed class DemoGame : IGameWindowLocator, IStripCapture, Discord.IPrese
     }
 
     static readonly GameWindow Window = new(
-        (nint)0, 0, "Demo", "ForeverPresence demo",
+        0, 0, "Demo", "ForeverPresence demo",
         "GxWindowClass", 0, 0, 1920, 1080, false);
 
     static readonly byte[] Status = new TlvBuilder()
-        .String(1, "demo", 63)
-        .String(2, "forever", 63)
-        .U8(3, 1)
-        .U32(4, 0)
-        .U16(5, 250)
-        .U8(6, 6)
-        .Raw(7, new byte[] { 0, 1 })
+        .String(TlvTag.BridgeVersion, "demo", StripFormat.MaxString)
+        .String(TlvTag.Client, "forever", StripFormat.MaxString)
+        .U8(TlvTag.Api, 1)
+        .U32(TlvTag.Dropped, 0)
+        .U16(TlvTag.HoldMs, 250)
+        .U8(TlvTag.MaxRows, 6)
+        .Raw(TlvTag.Channels, new byte[] { 0, 1 })
         .ToArray();
 
     /// <summary>
@@ -58,11 +58,11 @@ public sealed class DemoGame : IGameWindowLocator, IStripCapture, Discord.IPrese
         .Add(Protocol.FieldTag.Subzone, "The Crossroads")
         .Add(Protocol.FieldTag.InstanceType, "none")
         .Add(Protocol.FieldTag.GroupSize, 3)
-        .Add(Protocol.FieldTag.Flags, 160)
+        .Add(Protocol.FieldTag.Flags, (int)(Protocol.PlayerFlags.Resting | Protocol.PlayerFlags.InGroup))
         .Add(Protocol.FieldTag.XpPercent, 62)
         .Add(Protocol.FieldTag.Guild, "Demo Guild")
         .Add(Protocol.FieldTag.Client, "forever")
-        .Add(Protocol.FieldTag.Event, 2)
+        .Add(Protocol.FieldTag.Event, (int)Protocol.StripEvent.ZoneChange)
         .ToArray();
 
     /// <summary>
@@ -70,7 +70,7 @@ public sealed class DemoGame : IGameWindowLocator, IStripCapture, Discord.IPrese
     /// changed.
     /// </summary>
     static readonly byte[] LevelUp = new Protocol.PresencePayload()
-        .Add(Protocol.FieldTag.Event, 3)
+        .Add(Protocol.FieldTag.Event, (int)Protocol.StripEvent.LevelUp)
         .Add(Protocol.FieldTag.Level, 24)
         .Add(Protocol.FieldTag.Zone, "The Barrens")
         .ToArray();

@@ -1,7 +1,7 @@
 namespace ForeverPresence.Core.Discord;
 
 /// <summary>
-/// What the raider needs from Discord: connect, show activity, disconnect.
+/// What the presence service needs from Discord: connect, show activity, disconnect.
 /// </summary>
 public interface IPresencePublisher
 {

@@ -15,7 +15,7 @@ public sealed class PresencePayload
     public PresencePayload Add(FieldTag tag, string text)
     {
         // Strings are capped at 63.
-        _builder.String((byte)tag, text, 63);
+        _builder.String((byte)tag, text, StripFormat.MaxString);
         return this;
     }
 

@@ -5,7 +5,7 @@ namespace ForeverPresence.Core.Protocol;
 
 /// <summary>
 /// Everything the companion strip shows — the plugin's presence protocol
-/// distilled into one record. The plugin sends one MSG_PLAYER_STATE letter; <see cref="Parse"/>
+/// distilled into one record. The plugin sends one MSG_PLAYER_STATE message; <see cref="Parse"/>
 /// turns its bytes into this, and the surface derives its words from it.
 ///
 /// Defaults are each field's wire default, so a skipped field is the same in both sides.
@@ -105,7 +105,7 @@ public sealed record PresenceState
             {
                 FieldTag.Name          => state with { Name          = Str(value) },
                 FieldTag.Realm         => state with { Realm         = Str(value) },
-                FieldTag.Level         => state with { Level         = B(value, tag) },
+                FieldTag.Level         => state with { Level         = OneByte(value, tag) },
                 FieldTag.Class         => state with { ClassName     = Str(value) },
                 FieldTag.ClassToken    => state with { ClassToken    = Str(value) },
                 FieldTag.Race          => state with { Race          = Str(value) },
@@ -115,10 +115,10 @@ public sealed record PresenceState
                 FieldTag.Instance      => state with { Instance      = Str(value) },
                 FieldTag.InstanceType  => state with { InstanceType  = Str(value) },
                 FieldTag.Difficulty    => state with { Difficulty    = Str(value) },
-                FieldTag.GroupSize     => state with { GroupSize     = B(value, tag) },
-                FieldTag.Flags         => state with { Flags         = (PlayerFlags)(byte)B(value, tag) },
-                FieldTag.Event         => state with { Event         = (StripEvent)(byte)B(value, tag) },
-                FieldTag.XpPercent     => state with { XpPercent     = B(value, tag) },
+                FieldTag.GroupSize     => state with { GroupSize     = OneByte(value, tag) },
+                FieldTag.Flags         => state with { Flags         = (PlayerFlags)OneByte(value, tag) },
+                FieldTag.Event         => state with { Event         = (StripEvent)OneByte(value, tag) },
+                FieldTag.XpPercent     => state with { XpPercent     = OneByte(value, tag) },
                 FieldTag.Guild         => state with { Guild         = Str(value) },
                 FieldTag.Client        => state with { Client        = Str(value) },
                 _                      => state   // unknown tag — skipped whole
@@ -135,6 +135,6 @@ public sealed record PresenceState
     /// <summary>
     /// One-byte fields read as 0–255; any other length, including zero, is a format error.
     /// </summary>
-    private static int B(ReadOnlySpan<byte> v, FieldTag f) =>
+    private static int OneByte(ReadOnlySpan<byte> v, FieldTag f) =>
         v.Length == 1 ? v[0] : throw new FormatException($"Field {f} must be one byte.");
 }

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace ForeverPresence.Core.Services;
 
 /// <summary>
