@@ -22,14 +22,14 @@ public class App : Application
     private MainWindow? _mainWindow;
     private MainWindowViewModel? _vm;
 
-    public static ForeverPresence.App.Services.AppServices? Services { get; private set; }
+    public static AppServices? Services { get; private set; }
     public static bool IsExiting { get; private set; }
 
     public static void Exit()
     {
         IsExiting = true;
         Services?.Stop();
-        (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+        (Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
     }
 
     private void OnTrayClicked(object? sender, EventArgs e) => ShowMainWindow();
@@ -132,7 +132,7 @@ public class App : Application
         {
             // Page names match case-insensitively. An unknown name throws, and a known one is
             // echoed back.
-            if (!Enum.TryParse<ForeverPresence.App.ViewModels.Page>(arg, true, out var page))
+            if (!Enum.TryParse<Page>(arg, true, out var page))
                 throw new ArgumentException($"Unknown page '{arg}'. Use presence, settings or logs.");
             vm.Page = page;
             return page.ToString();
@@ -140,7 +140,7 @@ public class App : Application
         return server;
     }
 
-    private static void StartUpdater(ForeverPresence.Core.AppSettings settings)
+    private static void StartUpdater(AppSettings settings)
     {
         IUpdateSource source;
         // An absolute URI in this variable overrides the feed. Otherwise the channel is put into

@@ -36,8 +36,8 @@ public sealed class AppServices
 			// The lambdas read the Settings property on each call, so a replaced settings object
 			// reaches every host built after it without rebuilding the runtime.
 			hostFactory = () => new BridgeHost(
-				(IGameWindowLocator)demo,
-				(IStripCapture)demo,
+				demo,
+				demo,
 				() => Settings.ToHostOptions(),
 				loggers.CreateLogger<BridgeHost>());
 			// One DemoGame instance serves as window locator, strip capture and presence client.

@@ -121,14 +121,14 @@ public sealed partial class CommandPaletteViewModel : ObservableObject
                 build, "", () => _ = updater.CheckAsync()));
 
             // Offer switching to the other channel.
-            var Other = updater.Channel == VelroRo.AutoUpdate.UpdateChannel.Beta
+            var other = updater.Channel == VelroRo.AutoUpdate.UpdateChannel.Beta
                 ? VelroRo.AutoUpdate.UpdateChannel.Preview
                 : VelroRo.AutoUpdate.UpdateChannel.Beta;
-            var hint = Other == VelroRo.AutoUpdate.UpdateChannel.Preview
+            var hint = other == VelroRo.AutoUpdate.UpdateChannel.Preview
                 ? "latest commit on master" : "tagged releases only";
             _all.Add(new PaletteItem("App", "fa-solid fa-code-branch",
-                $"Switch to {Other.ToString().ToLowerInvariant()} updates", hint, "",
-                () => updater.Channel = Other));
+                $"Switch to {other.ToString().ToLowerInvariant()} updates", hint, "",
+                () => updater.Channel = other));
         }
 
         _all.Add(new PaletteItem("App", "fa-solid fa-right-from-bracket", "Exit",

@@ -62,7 +62,7 @@ public sealed partial class LogsViewModel : ObservableObject
     {
         // An unparseable level falls back to Debug. With "Warning", Verbose, Debug and Information
         // entries are hidden.
-        _ = Enum.TryParse(MinimumLevel, out LogEventLevel minimum) || (minimum = LogEventLevel.Debug) == LogEventLevel.Debug;
+        if (!Enum.TryParse(MinimumLevel, out LogEventLevel minimum)) minimum = LogEventLevel.Debug;
         if (entry.Level < minimum) return false;
 
         // A filter of only whitespace counts as empty, so every entry at or above the level shows.

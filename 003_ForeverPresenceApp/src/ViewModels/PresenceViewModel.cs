@@ -137,7 +137,7 @@ public sealed partial class PresenceViewModel : ObservableObject
         LastEvent = s.LastEvent is { } ev ? $"{ev.Event} (level {ev.Level})" : st.Event.ToString();
         FrameInfo = s.Bridge.Counter is { } c ? $"#{c}" : string.Empty;
 
-        var flags = new System.Collections.Generic.List<string>();
+        var flags = new List<string>();
         // A ghost is also dead, so only GHOST is shown then.
         if (st.IsGhost) flags.Add("GHOST");
         else if (st.IsDead) flags.Add("DEAD");
@@ -192,7 +192,7 @@ public sealed partial class PresenceViewModel : ObservableObject
         {
             // Crops to the strip plus a 4 px margin, clamped to the image. Example: origin 10,
             // pitch 3.5, 4 rows gives width 10 + 224 + 4 = 238 and height 10 + 14 + 4 = 28.
-            width = Math.Min(img.Width, geo.OriginX + (int)Math.Ceiling(64 * geo.Pitch) + 4);
+            width = Math.Min(img.Width, geo.OriginX + (int)Math.Ceiling(StripFormat.Columns * geo.Pitch) + 4);
             height = Math.Min(img.Height, geo.OriginY + (int)Math.Ceiling(geo.Rows * geo.Pitch) + 4);
         }
 
@@ -322,7 +322,7 @@ public sealed partial class PresenceViewModel : ObservableObject
     [ObservableProperty] private string _cardPublished = string.Empty;
 
     // Diagnostics: the last captured frame plus bridge counters.
-    [ObservableProperty] private Avalonia.Media.Imaging.WriteableBitmap? _capture;
+    [ObservableProperty] private WriteableBitmap? _capture;
     [ObservableProperty] private string _captureInfo = "No capture yet.";
     [ObservableProperty] private string _counters = string.Empty;
 

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ForeverPresence.App.Services;
 using ForeverPresence.Core;
+using ForeverPresence.Core.Discord;
 using ForeverPresence.Core.Logging;
 using ForeverPresence.Core.Services;
 using VelroRo.PixelBridge.Host;
@@ -117,8 +118,8 @@ public sealed partial class SettingsViewModel : ObservableObject
 		s.PresenceEnabled = PresenceEnabled;
 		s.ShowCharacterName = ShowCharacterName;
 		// A blank template gets the same default that ResetTemplates sets.
-		s.DetailsTemplate = string.IsNullOrWhiteSpace(DetailsTemplate) ? "{name} · {level} {race} {class}" : DetailsTemplate.Trim();
-		s.StateTemplate = string.IsNullOrWhiteSpace(StateTemplate) ? "{location}" : StateTemplate.Trim();
+		s.DetailsTemplate = string.IsNullOrWhiteSpace(DetailsTemplate) ? ActivityFormatter.DefaultDetails : DetailsTemplate.Trim();
+		s.StateTemplate = string.IsNullOrWhiteSpace(StateTemplate) ? ActivityFormatter.DefaultState : StateTemplate.Trim();
 		// A method name that doesn't parse falls back to the enum's default member.
 		s.CaptureMethod = Enum.TryParse<CaptureMethod>(CaptureMethod, out var m) ? m : default;
 		// Out-of-range values are pulled into 100–2000 ms, so 50 becomes 100 and 5000 becomes
@@ -157,8 +158,8 @@ public sealed partial class SettingsViewModel : ObservableObject
 	[RelayCommand]
 	private void ResetTemplates()
 	{
-		DetailsTemplate = "{name} · {level} {race} {class}";
-		StateTemplate = "{location}";
+		DetailsTemplate = ActivityFormatter.DefaultDetails;
+		StateTemplate = ActivityFormatter.DefaultState;
 	}
 
 	[RelayCommand]

@@ -16,7 +16,7 @@ public partial class LogsPage : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
-    private void OnDataContextChanged(object? sender, System.EventArgs e)
+    private void OnDataContextChanged(object? sender, EventArgs e)
     {
         // Detach from the previous view model, or its events keep driving this page.
         if (_vm != null) { _vm.PropertyChanged -= OnVmPropertyChanged; _vm.Entries.CollectionChanged -= OnEntriesChanged; }

@@ -6,7 +6,7 @@ public partial class PresencePage : UserControl
 {
     public PresencePage()
     {
-        // Builds the XAML tree, whose compiled bindings expect a MainWindowModel DataContext.
+        // Builds the XAML tree, whose compiled bindings expect a PresenceViewModel DataContext.
         InitializeComponent();
     }
 }
