@@ -14,7 +14,7 @@ using ForeverPresence.Core.Services;
 
 namespace ForeverPresence.App.ViewModels;
 
-// <summary>Everything the window binds to, refreshed by Apply.</summary>
+/// <summary>Everything the Presence page binds to, refreshed by Apply.</summary>
 public sealed partial class PresenceViewModel : ObservableObject
 {
     public void Apply(PresenceSnapshot s)
@@ -169,10 +169,10 @@ public sealed partial class PresenceViewModel : ObservableObject
         CardPublished = s.LastPublishedAt is { } pub ? $"sent {Age(DateTimeOffset.Now - pub)} ago" : "not sent yet";
     }
 
-    // <summary>
-    // The bitmap is replaced only when the frame size really changes, so the common
-    // path copies pixels with no allocation.
-    // </summary>
+    /// <summary>
+    /// The bitmap is replaced only when the frame size really changes, so the common
+    /// path copies pixels with no allocation.
+    /// </summary>
     private void ApplyCapture(PresenceSnapshot s)
     {
         if (s.Bridge.Capture is not { } img)
@@ -283,7 +283,7 @@ public sealed partial class PresenceViewModel : ObservableObject
     private static string Elapsed(TimeSpan span)
         => span.TotalHours >= 1 ? $"{(int)span.TotalHours}:{span.Minutes:00}:{span.Seconds:00}" : $"{span.Minutes:00}:{span.Seconds:00}";
 
-    // <summary>Tray tooltip text; refreshed by Apply.</summary>
+    /// <summary>Tray tooltip text; refreshed by Apply.</summary>
     public string TrayLine { get; private set; } = "starting";
 
     // Strip, Discord and Game line, assigned in Apply.
